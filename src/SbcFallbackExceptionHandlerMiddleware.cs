@@ -28,12 +28,15 @@ namespace Alrinor.Spider.BusinessCenter.Http
 				// Call the next delegate/middleware in the pipeline
 				await _next(context);
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (context.RequestAborted.IsCancellationRequested)
 			{
-				// request aborted (we are not the owner of the HTTP transport)
-				IHttpResponseFeature responseFeature = context.Response.HttpContext.Features.Get<IHttpResponseFeature>();
-				responseFeature.ReasonPhrase = "Operation was cancelled";
-				responseFeature.StatusCode = StatusCodes.Status204NoContent;
+				// request aborted (we are not the owner of the HTTP transport); a started response keeps its status
+				if (!context.Response.HasStarted)
+				{
+					IHttpResponseFeature responseFeature = context.Response.HttpContext.Features.Get<IHttpResponseFeature>();
+					responseFeature.ReasonPhrase = "Operation was cancelled";
+					responseFeature.StatusCode = StatusCodes.Status204NoContent;
+				}
 			}
 			catch (Exception ex) when (!context.Response.HasStarted)
 			{

@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -89,7 +90,15 @@ namespace Alrinor.Spider.BusinessCenter.Http.Tests
 				app =>
 				{
 					app.UseMiddleware<SbcFallbackExceptionHandlerMiddleware>();
-					app.Run(c => c.Request.Path == "/cancel" ? throw new OperationCanceledException() : throw new InvalidOperationException());
+					app.Run(c =>
+					{
+						if (c.Request.Path == "/cancel")
+						{
+							c.RequestAborted = new CancellationToken(true);
+						}
+
+						throw c.Request.Path == "/fail" ? new InvalidOperationException() : new OperationCanceledException();
+					});
 				});
 
 			HttpContext failed = await host.GetTestServer().SendAsync(c => c.Request.Path = "/fail");
@@ -98,6 +107,10 @@ namespace Alrinor.Spider.BusinessCenter.Http.Tests
 			Assert.Equal("text/plain", failed.Response.ContentType);
 			Assert.Equal($"[{failed.TraceIdentifier}] Error on processing request", await new StreamReader(failed.Response.Body).ReadToEndAsync());
 			Assert.Contains($"Unhandled exception for request {failed.TraceIdentifier}", _log.Lines);
+
+			HttpContext timedOut = await host.GetTestServer().SendAsync(c => c.Request.Path = "/timeout");
+			Assert.Equal(StatusCodes.Status500InternalServerError, timedOut.Response.StatusCode);
+			Assert.Contains($"Unhandled exception for request {timedOut.TraceIdentifier}", _log.Lines);
 
 			HttpContext cancelled = await host.GetTestServer().SendAsync(c => c.Request.Path = "/cancel");
 			Assert.Equal(StatusCodes.Status204NoContent, cancelled.Response.StatusCode);

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Threading.Tasks;
 using Alrinor.Spider.BusinessCenter.Http;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
@@ -31,7 +32,11 @@ public class ExampleController : ExampleControllerBase
 	public string Fail() => throw new InvalidOperationException("Example failure");
 
 	[HttpGet("cancel")]
-	public string Cancel() => throw new OperationCanceledException();
+	public async Task<string> Cancel()
+	{
+		await Task.Delay(TimeSpan.FromMinutes(1), HttpContext.RequestAborted);
+		return "Not cancelled";
+	}
 }
 
 // Not derived from ExampleControllerBase, so the filter leaves it out.
