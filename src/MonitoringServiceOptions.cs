@@ -67,12 +67,12 @@ namespace Alrinor.Spider.BusinessCenter.Http
 				try
 				{
                     // Start Spider Monitoring Framework
-                    _logger.LogTrace($"Starting Spider Monitoring Framework");
+                    _logger.LogTrace("Starting Spider Monitoring Framework");
                     // A missing TelnetPort becomes 0 through GetValueOrDefault.
                     _monitoringElementProvider = new SpiderMonitoringElementProvider(_options.Value.BaseName, _options.Value.TelnetPort.GetValueOrDefault());
                     _monitoringElementProvider.Start();
 
-                    _logger.LogTrace($"Spider Monitoring Framework started");
+                    _logger.LogTrace("Spider Monitoring Framework started");
                 }
                 catch (Exception ex)
 				{
@@ -97,7 +97,7 @@ namespace Alrinor.Spider.BusinessCenter.Http
                 catch (Exception ex)
                 {
                     // Handle exceptions
-                    _logger.LogError(ex, "Spider Monitoring Framework stopping failed"); ;
+                    _logger.LogError(ex, "Spider Monitoring Framework stopping failed");
                 }
             }
 
