@@ -20,11 +20,9 @@ namespace Alrinor.Spider.BusinessCenter.Http
 		protected override bool IsController(TypeInfo typeInfo)
 		{
 			// All three checks must pass; the base check keeps the usual MVC controller rules.
-			bool result = this._baseType.IsAssignableFrom(typeInfo)
+			return this._baseType.IsAssignableFrom(typeInfo)
 				&& base.IsController(typeInfo)
 				&& !typeInfo.IsAbstract;
-
-			return result;
 		}
 
 		public static IMvcBuilder Register(IMvcBuilder builder, TypeInfo type)
