@@ -33,7 +33,7 @@ namespace Alrinor.Spider.BusinessCenter.Http
 				// request aborted (we are not the owner of the HTTP transport); a started response keeps its status
 				if (!context.Response.HasStarted)
 				{
-					IHttpResponseFeature responseFeature = context.Response.HttpContext.Features.Get<IHttpResponseFeature>();
+					IHttpResponseFeature responseFeature = context.Features.Get<IHttpResponseFeature>();
 					responseFeature.ReasonPhrase = "Operation was cancelled";
 					responseFeature.StatusCode = StatusCodes.Status204NoContent;
 				}
@@ -48,7 +48,7 @@ namespace Alrinor.Spider.BusinessCenter.Http
 				// response.
 				response.Clear();
 
-				IHttpResponseFeature responseFeature = context.Response.HttpContext.Features.Get<IHttpResponseFeature>();
+				IHttpResponseFeature responseFeature = context.Features.Get<IHttpResponseFeature>();
 				responseFeature.ReasonPhrase = "Unexpected internal error";
 				responseFeature.StatusCode = StatusCodes.Status500InternalServerError;
 
